@@ -55,7 +55,7 @@ namespace Tordelin.TrackOnline.External.ImportTool.Tests
         {
             var file = AddFile("a.xlsx");
 
-            var output = Run("--apikey", ApiKey, "--url", ApiUrl, "--done", "done");
+            var output = Run("--apikey", ApiKey, "--url", ApiUrl);
 
             Assert.Contains("Usage:", output);
             Assert.Equal(new[] { file }, Directory.GetFiles(_work.FullName, "*.xlsx", SearchOption.AllDirectories));
