@@ -138,7 +138,7 @@ namespace Tordelin.TrackOnline.External.ImportTool.ExternalApi
 
         public string GetHash(FileInfo file)
         {
-            using var stream = file.Open(FileMode.Open);
+            using var stream = file.OpenRead();
             stream.Position = 0;
             using var crc32 = new Crc32CAlgorithm();
             var hash = crc32.ComputeHash(stream);

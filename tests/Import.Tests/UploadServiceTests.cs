@@ -12,10 +12,11 @@ namespace Tordelin.TrackOnline.External.ImportTool.Tests
     public class UploadServiceTests
     {
         [Fact]
-        public void GetHash_GivesTheCrc32cCheckValue()
+        public void GetHash_GivesTheCrc32cCheckValueOfAFileAnotherReaderHasOpen()
         {
             var file = new FileInfo(Path.GetTempFileName());
             File.WriteAllText(file.FullName, "123456789");
+            using var otherReader = file.OpenRead();
 
             Assert.Equal("e3069283", new UploadService(ProgramTests.ApiKey, ProgramTests.ApiUrl).GetHash(file));
         }
