@@ -21,6 +21,12 @@ namespace Tordelin.TrackOnline.External.ImportTool.Tests
             Assert.Equal("e3069283", new UploadService(ProgramTests.ApiKey, ProgramTests.ApiUrl).GetHash(file));
         }
 
+        [Fact]
+        public void EmptyApiUrl_FallsBackToTheDefaultApi()
+        {
+            Assert.Equal("https://api.trackonline.example/", new UploadService(ProgramTests.ApiKey, "").ApiUrl);
+        }
+
         [Theory]
         [InlineData(ProgramTests.ApiKey, true)]
         [InlineData("wrong-key", false)]

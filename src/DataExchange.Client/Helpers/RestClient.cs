@@ -33,7 +33,7 @@ namespace Tordelin.TrackOnline.DataExchange.Client.Helpers
         /// <param name="apiUrl">The API URL.</param>
         public RestClient(string apiKey, string apiUrl = "")
         {
-            ApiUrl = apiUrl ?? "https://api.trackonline.example/";
+            ApiUrl = string.IsNullOrEmpty(apiUrl) ? "https://api.trackonline.example/" : apiUrl;
             if (!ApiUrl.EndsWith("/"))
             {
                 ApiUrl += "/";
