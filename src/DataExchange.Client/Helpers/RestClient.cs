@@ -56,7 +56,7 @@ namespace Tordelin.TrackOnline.DataExchange.Client.Helpers
         protected virtual async Task<HttpResponseMessage> GetRequest(string relativeUrl)
         {
             var url = GetUrl(relativeUrl);
-            using var client = newClient();
+            using var client = NewClient();
             var result = await client.GetAsync(url).ConfigureAwait(false);
             return result;
         }
@@ -64,7 +64,7 @@ namespace Tordelin.TrackOnline.DataExchange.Client.Helpers
         protected virtual async Task<T> GetRequestAs<T>(string relativeUrl)
         {
             var url = GetUrl(relativeUrl);
-            using var client = newClient();
+            using var client = NewClient();
             var response = await client.GetAsync(url).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
 
@@ -72,16 +72,16 @@ namespace Tordelin.TrackOnline.DataExchange.Client.Helpers
             return result;
         }
 
-        protected virtual async Task<System.Net.HttpStatusCode> PostRequest<Source>(string relativeUrl, Source model)
+        protected virtual async Task<System.Net.HttpStatusCode> PostRequest<T>(string relativeUrl, T model)
         {
             var url = GetUrl(relativeUrl);
-            using var client = newClient();
+            using var client = NewClient();
             var response = await client.PostAsJsonAsync(url, model).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             return response.StatusCode;
         }
 
-        private HttpClient newClient()
+        private HttpClient NewClient()
         {
             var handler = new Tordelin.TrackOnline.External.ImportTool.ExternalApi.RetryHandler(new HttpClientHandler(), System.Net.HttpStatusCode.TooManyRequests);
             var client = new HttpClient(handler)
