@@ -139,7 +139,7 @@ namespace Tordelin.TrackOnline.External.ImportTool
 
         private static void WriteHeader()
         {
-            var fig = Colorful.FigletFont.Load(GetResource("big.flf"));
+            var fig = FigletFont.Load(GetResource("big.flf"));
 
             Console.WriteAscii("TrackOnline", fig, ColorTranslator.FromHtml("#cad6ef"));
             Console.WriteAscii("Import", fig, ColorTranslator.FromHtml("#cad6ef"));
@@ -163,7 +163,7 @@ namespace Tordelin.TrackOnline.External.ImportTool
         private static void WriteVersionFile()
         {
             var version = Assembly.GetEntryAssembly().GetName().Version;
-            System.IO.File.WriteAllText("version.txt", version.ToString());
+            File.WriteAllText("version.txt", version.ToString());
         }
 
         private static Task WriteUsage(RootCommand importCommand)

@@ -83,7 +83,7 @@ namespace Tordelin.TrackOnline.DataExchange.Client.Helpers
 
         private HttpClient NewClient()
         {
-            var handler = new Tordelin.TrackOnline.External.ImportTool.ExternalApi.RetryHandler(new HttpClientHandler(), System.Net.HttpStatusCode.TooManyRequests);
+            var handler = new RetryHandler(new HttpClientHandler(), System.Net.HttpStatusCode.TooManyRequests);
             var client = new HttpClient(handler)
             {
                 Timeout = new TimeSpan(0, 10, 00),
