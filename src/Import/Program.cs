@@ -49,11 +49,11 @@ namespace Tordelin.TrackOnline.External.ImportTool
 
         private static async Task ImportAsync(string apikey, string path, string files = "*.xlsx", string done = "done", string url = "https://api.TrackOnline.example", string externalSource = "external", string timeZone = "")
         {
-            if (string.IsNullOrWhiteSpace(apikey) |
-                string.IsNullOrWhiteSpace(path) |
-                string.IsNullOrWhiteSpace(files) |
-                string.IsNullOrWhiteSpace(done) |
-                string.IsNullOrWhiteSpace(url) |
+            if (string.IsNullOrWhiteSpace(apikey) ||
+                string.IsNullOrWhiteSpace(path) ||
+                string.IsNullOrWhiteSpace(files) ||
+                string.IsNullOrWhiteSpace(done) ||
+                string.IsNullOrWhiteSpace(url) ||
                 string.IsNullOrWhiteSpace(externalSource))
             {
                 await WriteUsage(GetImportCommand()).ConfigureAwait(false);
