@@ -23,9 +23,8 @@ namespace Tordelin.TrackOnline.External.ImportTool.ExternalApi
         {
             try
             {
-                var fileName = file.Name;
                 var type = GetImportType(file);
-                var valetKey = await GetRequestAs<ValetKeyDto>($"api/v1/Import/{(int)type}/valetkey/?fileName={Escape(fileName)}&crc32={crc32}").ConfigureAwait(false);
+                var valetKey = await GetRequestAs<ValetKeyDto>($"api/v1/Import/{(int)type}/valetkey/?fileName={Escape(file.Name)}&crc32={crc32}").ConfigureAwait(false);
 
                 return valetKey;
             }
